@@ -65,7 +65,7 @@ internal class SyncWindow : Form {
                 if (!response.IsSuccessStatusCode) throw new Exception(Convert.ToString(result["error"])); if (Convert.ToString(result["scope"]) != "sync") throw new Exception("Use a desktop sync pairing code.");
                 // With no saved selections, the whole folder (empty relative path) syncs in both
                 // directions.
-                connection = json.Serialize(new { origin = uri.GetLeftPart(UriPartial.Authority), root = root, token = Convert.ToString(result["token"]), state = Path.Combine(home, "state.json"), selections = selections == null ? new object[] { new { path = "", direction = "two-way" } } : json.DeserializeObject(selections) });
+                connection = json.Serialize(new { origin = uri.GetLeftPart(UriPartial.Authority), root = root, token = Convert.ToString(result["token"]), state = Path.Combine(home, "state.json"), selections = selections == null ? new object[] { new { path = "", mode = "two-way" } } : json.DeserializeObject(selections) });
                 // The stored connection is encrypted with DPAPI for the current Windows user, so
                 // only that user can read it back in Shown. The code box is cleared once the token
                 // is saved.
