@@ -28,10 +28,10 @@ $(OUT)/sync.mjs: stubs/sync.mjs stubs/server.mjs
 	cp stubs/sync.mjs stubs/server.mjs $(OUT)/
 
 $(OUT)/Tests.exe: tests/Tests.cs $(OUT)/OneStopSync.exe
-	$(MCS) -r:System.Windows.Forms -r:System.Drawing -r:$(OUT)/OneStopSync.exe -out:$@ tests/Tests.cs
+	$(MCS) -r:System.Windows.Forms -r:System.Drawing -r:System.Net.Http -out:$@ tests/Tests.cs
 
 test: all
-	cd $(OUT) && xvfb-run -a mono Tests.exe
+	cd $(OUT) && HOME=$$(mktemp -d) xvfb-run -a mono Tests.exe
 
 clean:
 	rm -rf $(OUT)
