@@ -83,7 +83,14 @@ static void record_path(const char *file, char *out, size_t cap)
     snprintf(out, cap, "%.*s.onestop-%s", (int)(slash - file + 1), file, slash + 1);
 }
 
-static int32_t mark(intptr_t fd, const uint8_t *identity, int32_t length, int dehydrate)
+/* Drops the content but keeps the size, leaving a sparse file of the same length. */
+static int32_t dehydrate(int fd)
+{
+    struct stat st;
+    return fstat(fd, &st) || ftruncate(fd, 0) || ftruncate(fd, st.st_size) ? FAILED : 0;
+}
+
+static int32_t mark(intptr_t fd, const uint8_t *identity, int32_t length, int drop)
 {
     char file[4096], record[4200];
     if (length != 36 || fd_path(fd, file, sizeof file)) return FAILED;
@@ -93,10 +100,7 @@ static int32_t mark(intptr_t fd, const uint8_t *identity, int32_t length, int de
     fwrite(identity, 1, 36, f);
     fputc('1', f);
     fclose(f);
-    struct stat st;
-    // Dropping the content but keeping the size leaves a sparse file of the same length.
-    if (dehydrate && (fstat(fd, &st) || ftruncate(fd, 0) || ftruncate(fd, st.st_size))) return FAILED;
-    return 0;
+    return drop ? dehydrate(fd) : 0;
 }
 
 int32_t CfRegisterSyncRoot(const uint16_t *path, const uint8_t *registration, const void *policies, int32_t flags)
@@ -203,9 +207,8 @@ int32_t CfDisconnectSyncRoot(int64_t key)
 int32_t CfExecute(const Operation *operation, const Data *data)
 {
     int fd = (int)operation->Transfer;
-    struct stat st;
     // A failed transfer leaves the placeholder dehydrated.
-    if (data->Status) return fstat(fd, &st) || ftruncate(fd, 0) || ftruncate(fd, st.st_size) ? FAILED : 0;
+    if (data->Status) return dehydrate(fd);
     return pwrite(fd, data->Buffer, data->Length, data->Offset) == data->Length ? 0 : FAILED;
 }
 
