@@ -14,7 +14,7 @@ $(OUT)/CloudFiles.exe: src/CloudFiles.cs src/Helper.cs stubs/CloudFiles.exe.conf
 	$(MCS) -out:$@ $(filter %.cs,$^)
 	cp stubs/CloudFiles.exe.config $(OUT)/
 
-$(OUT)/lib%.so: stubs/%.c
+$(OUT)/lib%.so: stubs/%.c stubs/utf16.h
 	mkdir -p $(OUT)
 	gcc -shared -fPIC -O2 -Wall -o $@ $< -lpthread
 

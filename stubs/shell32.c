@@ -7,6 +7,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include "utf16.h"
 
 #define NOT_FOUND ((int32_t)0x80070002)
 #define FAILED ((int32_t)0x80004005)
@@ -29,18 +30,6 @@ static void store(char *out, size_t cap)
     snprintf(out, cap, "%s/.onestop-knownfolders", getenv("HOME"));
 }
 
-/* Paths are BMP text here, as the profile paths the client uses. */
-static void narrow(const uint16_t *w, char *out, size_t cap)
-{
-    size_t n = 0;
-    for (; *w && n + 3 < cap; w++) {
-        if (*w < 0x80) out[n++] = *w;
-        else if (*w < 0x800) { out[n++] = 0xC0 | *w >> 6; out[n++] = 0x80 | (*w & 0x3F); }
-        else { out[n++] = 0xE0 | *w >> 12; out[n++] = 0x80 | (*w >> 6 & 0x3F); out[n++] = 0x80 | (*w & 0x3F); }
-    }
-    out[n] = 0;
-}
-
 int32_t SHGetKnownFolderPath(const uint8_t *guid, uint32_t flags, void *token, uint16_t **path)
 {
     char id[40], file[4096], line[8192], found[8192] = "";
@@ -55,14 +44,7 @@ int32_t SHGetKnownFolderPath(const uint8_t *guid, uint32_t flags, void *token, u
     if (!*found) return NOT_FOUND;
     // Mono's FreeCoTaskMem is free(), so the caller's free matches this malloc.
     uint16_t *out = malloc((strlen(found) + 1) * 2);
-    size_t n = 0;
-    for (const unsigned char *p = (const unsigned char *)found; *p; n++) {
-        uint32_t c = *p++;
-        if (c >= 0xE0) { c = (c & 15) << 12 | (p[0] & 0x3F) << 6 | (p[1] & 0x3F); p += 2; }
-        else if (c >= 0xC0) { c = (c & 31) << 6 | (p[0] & 0x3F); p++; }
-        out[n] = c;
-    }
-    out[n] = 0;
+    widen(found, out, strlen(found) + 1);
     *path = out;
     return 0;
 }
