@@ -135,7 +135,7 @@ internal class SyncWindow : Form {
             SetRegistry(key + @"\DefaultIcon", "", Application.ExecutablePath + ",0", RegistryValueKind.String); SetRegistry(key + @"\InProcServer32", "", "%SystemRoot%\\System32\\shell32.dll", RegistryValueKind.ExpandString);
             SetRegistry(key + @"\Instance", "CLSID", "{0E5AAE11-A475-4c5b-AB00-C66DE400274E}", RegistryValueKind.String);
             SetRegistry(key + @"\Instance\InitPropertyBag", "Attributes", 0x11, RegistryValueKind.DWord); SetRegistry(key + @"\Instance\InitPropertyBag", "TargetFolderPath", root, RegistryValueKind.String);
-            SetRegistry(key + @"\ShellFolder", "FolderValueFlags", 40, RegistryValueKind.DWord); SetRegistry(key + @"\ShellFolder", "Attributes", unchecked((int)0xf070004d), RegistryValueKind.DWord);
+            SetRegistry(key + @"\ShellFolder", "FolderValueFlags", 40, RegistryValueKind.DWord); SetRegistry(key + @"\ShellFolder", "Attributes", unchecked((int)0xf080004d), RegistryValueKind.DWord);
             SetRegistry(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\" + ExplorerId, "", "OneStop", RegistryValueKind.String);
             SetRegistry(@"Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons\NewStartPanel", ExplorerId, 1, RegistryValueKind.DWord);
             string desktop = Path.Combine(root, "desktop.ini");
