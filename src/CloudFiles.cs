@@ -195,11 +195,13 @@ static class CloudFiles
     /// Reuses an existing sync root only if it was registered with the same identity, otherwise
     /// registers a new one, then connects and returns the connection key. The identity bytes stay
     /// pinned because the registration holds a raw pointer to them, and the pin is freed once these
-    /// calls return.
+    /// calls return. Root is set only once the folder is connected, so a failed connect leaves
+    /// later requests on the folder connected before, if any.
     /// </summary>
     static Int64 Connect(String folder, String identity)
     {
-        root = Path.GetFullPath(folder);
+        // A trailing separator is dropped, so root plus one separator prefixes the files under it.
+        String path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
         Byte[] bytes = Encoding.UTF8.GetBytes(identity);
         GCHandle pinned = GCHandle.Alloc(bytes, GCHandleType.Pinned);
         try
@@ -223,7 +225,7 @@ static class CloudFiles
             Int32 used;
             // A successful query means the folder is already a sync root, and the stored identity
             // must then match the requested one.
-            if (CfGetSyncRootInfoByPath(root, 1, infoBytes, infoBytes.Length, out used) >= 0)
+            if (CfGetSyncRootInfoByPath(path, 1, infoBytes, infoBytes.Length, out used) >= 0)
             {
                 // The stored identity length is the 32-bit value at byte 1052, followed by its
                 // bytes from 1056. For identity "abc" (3 UTF-8 bytes), used must be at least 1059,
@@ -233,9 +235,10 @@ static class CloudFiles
                     Encoding.UTF8.GetString(infoBytes, 1056, bytes.Length) != identity)
                     throw new IOException("This folder already belongs to another sync connection.");
             }
-            else Check(CfRegisterSyncRoot(root, ref registration, ref policies, 0));
+            else Check(CfRegisterSyncRoot(path, ref registration, ref policies, 0));
             Int64 key;
-            Check(CfConnectSyncRoot(root, handlers, IntPtr.Zero, 8, out key));
+            Check(CfConnectSyncRoot(path, handlers, IntPtr.Zero, 8, out key));
+            root = path;
             return key;
         }
         finally
@@ -430,6 +433,8 @@ static class CloudFiles
                     switch (request["op"])
                     {
                         case "connect":
+                            // A second connect replaces the first, so the earlier key is released.
+                            if (registration != 0) { CfDisconnectSyncRoot(registration); registration = 0; }
                             registration = Connect(request["root"], request["identity"]);
                             Write(new { id = requestId, ok = true });
                             break;

@@ -86,13 +86,17 @@ static class Tests
             string root = Folder("Root13");
             using (var helper = new Placeholders()) Assert(helper.Ask(new { id = "1", op = "connect", root = root, identity = "one" }).ContainsKey("ok"), "first connect");
             using (var helper = new Placeholders()) Assert(helper.Ask(new { id = "2", op = "connect", root = root, identity = "one" }).ContainsKey("ok"), "same identity reused");
-            using (var helper = new Placeholders()) Assert((string)helper.Ask(new { id = "3", op = "connect", root = root, identity = "two" })["error"] == "This folder already belongs to another sync connection.", "other identity");
+            using (var helper = new Placeholders())
+            {
+                Assert((string)helper.Ask(new { id = "3", op = "connect", root = root, identity = "two" })["error"] == "This folder already belongs to another sync connection.", "other identity");
+                Assert(Convert(helper, root, "a.txt", "x").ContainsKey("error"), "the refused folder is not used");
+            }
         });
-        Test("14 16 convert makes a dehydrated placeholder that attributes and IsOneStopPlaceholder see", delegate {
+        Test("14 16 convert makes a dehydrated placeholder that attributes and IsOneStopPlaceholder see, also under a root given with a trailing separator", delegate {
             string root = Folder("Root14");
             using (var helper = new Placeholders())
             {
-                helper.Ask(new { id = "1", op = "connect", root = root, identity = "one" });
+                helper.Ask(new { id = "1", op = "connect", root = root + Path.DirectorySeparatorChar, identity = "one" });
                 Assert(Convert(helper, root, "a.txt", "hello").ContainsKey("ok"), "convert");
                 Assert(File.ReadAllBytes(Path.Combine(root, "a.txt")).Length == 5 && File.ReadAllText(Path.Combine(root, "a.txt")) != "hello", "content dropped, size kept");
                 var reply = helper.Ask(new { id = "a", op = "attributes", path = "a.txt" });
@@ -215,6 +219,7 @@ static class Tests
             Assert(Server("GET", "/api/files/notes%2Fa.txt", null) == "local" && File.ReadAllText(Path.Combine(root, "remote.txt")) == "from server", "synced");
             Assert(((ListBox)Get(window, "activity")).Items.Contains("✓ notes/a.txt — complete"), "activity");
             Assert(KnownFolder(Downloads) == Path.Combine(root, "Downloads"), "Downloads redirected");
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\CLSID\{6CA269F3-9B45-4B38-A189-7542C60BF342}\ShellFolder")) Assert((int)key.GetValue("Attributes") == unchecked((int)0xf080004d), "navigation pane attributes");
         });
         Test("4 pause stops the worker and resume starts it", delegate {
             Click(Get(window, "pause"));
