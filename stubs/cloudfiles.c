@@ -89,11 +89,11 @@ int32_t CfGetSyncRootInfoByPath(const uint16_t *path, int32_t kind, uint8_t *buf
     char folder[4096], file[4200];
     narrow(path, folder, sizeof folder);
     snprintf(file, sizeof file, "%s/.onestop-root", folder);
+    if (length < 1056) return FAILED;
     FILE *f = fopen(file, "rb");
     if (!f) return NOT_FOUND;
-    int32_t n = length < 1056 ? 0 : fread(buffer + 1056, 1, length - 1056, f);
+    int32_t n = fread(buffer + 1056, 1, length - 1056, f);
     fclose(f);
-    if (length < 1056) return FAILED;
     memcpy(buffer + 1052, &n, 4);
     *used = 1056 + n;
     return 0;
