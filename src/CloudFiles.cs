@@ -419,7 +419,7 @@ static class CloudFiles
         Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
         JavaScriptSerializer serializer = new JavaScriptSerializer();
         String line;
-        Int64 registration = 0;
+        Int64 connectionKey = 0;
         try
         {
             // Errors while parsing a line or reading its id happen outside the per-request try.
@@ -434,8 +434,8 @@ static class CloudFiles
                     {
                         case "connect":
                             // A second connect replaces the first, so the earlier key is released.
-                            if (registration != 0) { CfDisconnectSyncRoot(registration); registration = 0; }
-                            registration = Connect(request["root"], request["identity"]);
+                            if (connectionKey != 0) { CfDisconnectSyncRoot(connectionKey); connectionKey = 0; }
+                            connectionKey = Connect(request["root"], request["identity"]);
                             Write(new { id = requestId, ok = true });
                             break;
                         case "convert":
@@ -486,7 +486,7 @@ static class CloudFiles
             // Releasing every waiter lets blocked Fetch calls stop waiting and report failure
             // before the connection is closed.
             foreach (Waiter waiter in transfers.Values) waiter.Ready.Set();
-            if (registration != 0) CfDisconnectSyncRoot(registration);
+            if (connectionKey != 0) CfDisconnectSyncRoot(connectionKey);
         }
     }
 }
