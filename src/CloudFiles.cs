@@ -254,7 +254,7 @@ static class CloudFiles
     /// </summary>
     static void Fetch(ref CallbackInfo info, IntPtr parameters)
     {
-        Operation placeholder = new Operation
+        Operation operation = new Operation
         {
             Size = Marshal.SizeOf(typeof(Operation)),
             Connection = info.Connection,
@@ -316,7 +316,7 @@ static class CloudFiles
                             Offset = offset,
                             Length = count,
                         };
-                        Check(CfExecute(ref placeholder, ref chunk));
+                        Check(CfExecute(ref operation, ref chunk));
                         offset += count;
                         remaining -= count;
                     }
@@ -333,7 +333,7 @@ static class CloudFiles
             // range from the current offset with a failure status. The result of this call is
             // ignored.
             Data failed = new Data { Size = 40, Status = unchecked((Int32)0xC000CF00), Offset = offset, Length = remaining };
-            CfExecute(ref placeholder, ref failed);
+            CfExecute(ref operation, ref failed);
         }
         finally
         {
@@ -363,18 +363,18 @@ static class CloudFiles
         // the conversion.
         using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
-            StringBuilder information = new StringBuilder(32768);
-            UInt32 length = GetFinalPathNameByHandle(stream.SafeFileHandle, information, information.Capacity, 0);
+            StringBuilder finalPath = new StringBuilder(32768);
+            UInt32 length = GetFinalPathNameByHandle(stream.SafeFileHandle, finalPath, finalPath.Capacity, 0);
             // The final path from the handle must equal \\?\ plus the computed path. A result at
             // or above the buffer capacity means it did not fit.
-            if (length == 0 || length >= (UInt32)information.Capacity ||
-                !String.Equals(information.ToString(), @"\\?\" + path, StringComparison.OrdinalIgnoreCase))
+            if (length == 0 || length >= (UInt32)finalPath.Capacity ||
+                !String.Equals(finalPath.ToString(), @"\\?\" + path, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Local path changed.");
-            Byte[] native = new Byte[24];
+            Byte[] standardInfo = new Byte[24];
             // The 32-bit value at byte 16 of the returned block must be exactly 1, or the file is
             // refused.
-            if (!GetFileInformationByHandleEx(stream.SafeFileHandle, 1, native, native.Length) ||
-                BitConverter.ToUInt32(native, 16) != 1)
+            if (!GetFileInformationByHandleEx(stream.SafeFileHandle, 1, standardInfo, standardInfo.Length) ||
+                BitConverter.ToUInt32(standardInfo, 16) != 1)
                 throw new IOException("Linked files must remain local.");
             using (SHA256 sha = SHA256.Create())
             {
