@@ -98,13 +98,13 @@ internal class SyncWindow : Form {
         startup.CheckedChanged += delegate { using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) { if (startup.Checked) run.SetValue("OneStopSync", '"' + Application.ExecutablePath + "\" /background"); else run.DeleteValue("OneStopSync", false); } };
         connectionStatus.SetBounds(20, 298, 575, 27); connectionStatus.Font = new Font(Font, FontStyle.Bold);
         status.SetBounds(20, 330, 575, 68); status.Text = "Changes sync while this client is running. Closing this window keeps it in the tray.";
-        Button source = new Button { Text = "Choose files, folders & direction…", Left = 20, Top = 405, Width = 320, Height = 34 };
+        Button choose = new Button { Text = "Choose files, folders & direction…", Left = 20, Top = 405, Width = 320, Height = 34 };
         // The helper is stopped before selections change and restarted only when paired, so it
         // never runs with stale selections. The updated selections are written back into the
         // encrypted connection file. A null return from the dialog means no change.
-        source.Click += delegate { try { string newSelections = TransferSelection.Show(this, folder.Text, selections, progress); if (newSelections == null) return; StopWorker(); selections = newSelections; selectionRoot = Path.GetFullPath(folder.Text); if (connection != null) { Dictionary<string, object> state = json.Deserialize<Dictionary<string, object>>(connection); state["selections"] = json.DeserializeObject(newSelections); connection = json.Serialize(state); File.WriteAllBytes(Path.Combine(home, "connection.bin"), ProtectedData.Protect(Encoding.UTF8.GetBytes(connection), null, DataProtectionScope.CurrentUser)); StartWorker(); } status.Text = "Transfer selections saved."; } catch (Exception error) { status.Text = error.Message; } };
+        choose.Click += delegate { try { string newSelections = TransferSelection.Show(this, folder.Text, selections, progress); if (newSelections == null) return; StopWorker(); selections = newSelections; selectionRoot = Path.GetFullPath(folder.Text); if (connection != null) { Dictionary<string, object> state = json.Deserialize<Dictionary<string, object>>(connection); state["selections"] = json.DeserializeObject(newSelections); connection = json.Serialize(state); File.WriteAllBytes(Path.Combine(home, "connection.bin"), ProtectedData.Protect(Encoding.UTF8.GetBytes(connection), null, DataProtectionScope.CurrentUser)); StartWorker(); } status.Text = "Transfer selections saved."; } catch (Exception error) { status.Text = error.Message; } };
         activity.SetBounds(20, 450, 575, 130);
-        Controls.Add(source); Controls.Add(activity);
+        Controls.Add(choose); Controls.Add(activity);
         Controls.AddRange(new Control[] { origin, code, folder, browse, connect, pause, disconnect, startup, connectionStatus, status });
         tray = new NotifyIcon { Icon = Icon, Text = "OneStop Desktop Sync", Visible = true };
         ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Open OneStop Sync", null, delegate { Show(); Activate(); });
