@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 static class KnownFolders
@@ -7,11 +8,11 @@ static class KnownFolders
     static readonly Guid Downloads=new Guid("374DE290-123F-4565-9164-39C4925E467B");
     static readonly Guid Documents=new Guid("FDD39AD0-238F-46AF-ADB4-6C85480369C7");
     const string Key=@"Software\OneStop\SyncFolders";
-    [System.Runtime.InteropServices.DllImport("shell32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
-    static extern int SHSetKnownFolderPath([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStruct)]Guid id,uint flags,IntPtr token,string path);
-    [System.Runtime.InteropServices.DllImport("shell32.dll")]
-    static extern int SHGetKnownFolderPath([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStruct)]Guid id,uint flags,IntPtr token,out IntPtr path);
-    static string Get(Guid id){IntPtr p;System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(SHGetKnownFolderPath(id,0,IntPtr.Zero,out p));try{return System.Runtime.InteropServices.Marshal.PtrToStringUni(p);}finally{System.Runtime.InteropServices.Marshal.FreeCoTaskMem(p);}}
+    [DllImport("shell32.dll",CharSet=CharSet.Unicode)]
+    static extern int SHSetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)]Guid id,uint flags,IntPtr token,string path);
+    [DllImport("shell32.dll")]
+    static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)]Guid id,uint flags,IntPtr token,out IntPtr path);
+    static string Get(Guid id){IntPtr p;Marshal.ThrowExceptionForHR(SHGetKnownFolderPath(id,0,IntPtr.Zero,out p));try{return Marshal.PtrToStringUni(p);}finally{Marshal.FreeCoTaskMem(p);}}
     public static void Create(string root)
     {
         // Refuse to work on a missing root or one that is a link, so the standard folders and any
@@ -54,7 +55,7 @@ static class KnownFolders
         // The original is saved only the first time; a later run must not overwrite it with a
         // sync-folder path, or Restore could not return it.
         if(original.Length==0)key.SetValue(name+"Original",current);
-        System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(SHSetKnownFolderPath(id,0,IntPtr.Zero,target));
+        Marshal.ThrowExceptionForHR(SHSetKnownFolderPath(id,0,IntPtr.Zero,target));
         key.SetValue(name+"Target",target);key.SetValue("Offer"+name,0);
     }
     public static void Restore()
@@ -80,7 +81,7 @@ static class KnownFolders
             // Recreate the old location first so the restored known folder does not point at a
             // missing directory.
             Directory.CreateDirectory(original);
-            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(SHSetKnownFolderPath(id,0,IntPtr.Zero,original));
+            Marshal.ThrowExceptionForHR(SHSetKnownFolderPath(id,0,IntPtr.Zero,original));
         }
         key.DeleteValue(name+"Original",false);key.DeleteValue(name+"Target",false);key.DeleteValue("Offer"+name,false);
     }
